@@ -1,0 +1,9 @@
+namespace Valsaza
+{
+	public class InvalidDataException : ValsazaException
+	{
+		public InvalidDataException()
+		{
+		}
+	}
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace Valsaza
+{
+	public class ValsazaException : Exception
+	{
+		public ValsazaException()
+		{
+		}
+	}
+}
