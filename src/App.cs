@@ -570,7 +570,7 @@ namespace Valsaza
 
             _mainForm.StatusBarText = status;
 
-            if (syncType == SyncMgr.SyncType.Background) 
+            if (syncType == SyncMgr.SyncType.Status) 
             {
                 if ((syncState == SyncMgr.SyncState.SyncSucceeded || 
                      syncState == SyncMgr.SyncState.SyncFailed) && _isOpen)

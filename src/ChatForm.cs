@@ -737,7 +737,7 @@ namespace Valsaza
 		{
 			if(_isJabber)
 			{
-				if(_app.JabberMgr.State < JabberMgr.ProtocolState.Online)
+				if(_app.JabberMgr.State < JabberMgr.JabberState.EnteredRoom)
 				{ 
 					SetChatClosed(ChatClosedStatus.ConnectFailed);
 

@@ -37,6 +37,97 @@ namespace Valsaza
 		}
 
 		/// <summary>
+		/// Loads the data folder installed by the last data sync. Any failure, including a master
+		/// hash that no longer matches the folder's encrypted files, is logged and leaves the store
+		/// closed, so App shows OpenDataFailedError and asks again.
+		/// </summary>
+		public void Open()
+		{
+			if (IsOpen)
+			{
+				return;
+			}
+
+			try
+			{
+				_properties = new Properties(DataFolder + "\\properties.xml");
+				_properties.Open();
+
+				int valsazaID = _properties.GetIntProp(DataMgr.ClientIDProp, User.InvalidUserID);
+				if (_app.SyncMgr.IsDataEncrypted)
+				{
+					// The hash was stored by the last data sync; a changed, added or missing
+					// encrypted file gives a different hash.
+					byte[] hash = _app.SyncMgr.CalcMasterHash(DataFolder, valsazaID);
+					if (!Convert.ToBase64String(hash, 0, hash.Length).Equals(_properties.GetProp(SyncMgr.MasterHashProp)))
+					{
+						throw new InvalidDataException();
+					}
+				}
+
+				_valsazaID = valsazaID;
+				_fullName = _properties.GetProp(DataMgr.FullNameProp);
+				_picture = ImageUtils.BitmapFromFile(PicturePath);
+
+				_lastSyncStatusTime = GetDateTimeProp(SyncMgr.LastSyncStatusTimeProp);
+				_lastSyncTime = GetDateTimeProp(SyncMgr.LastSyncTimeProp);
+				_lastSuccessfulSyncTime = GetDateTimeProp(SyncMgr.LastSuccessfulSyncTimeProp);
+
+				_syncStatusIntervalMins = _properties.GetIntProp(SyncMgr.SyncStatusIntervalMinsProp, DefaultSyncStatusIntervalMins);
+				_successfulSyncIntervalMins = _properties.GetIntProp(SyncMgr.SuccessfulSyncIntervalMinsProp, DefaultSuccessfulSyncIntervalMins);
+				_unsuccessfulSyncIntervalMins = _properties.GetIntProp(SyncMgr.UnsuccessfulSyncIntervalMinsProp, DefaultUnsuccessfulSyncIntervalMins);
+
+				// The installer is offered only for a newer version whose file the sync delivered.
+				_appUpdateInstallerPath = null;
+				string appUpdateVersion = _properties.GetProp(DataMgr.AppUpdateVersionProp);
+				string appUpdateInstallerFileName = _properties.GetProp(DataMgr.AppUpdateInstallerFileNameProp);
+				if (appUpdateVersion != null && appUpdateInstallerFileName != null
+					&& new Version(appUpdateVersion) > App.Version
+					&& File.Exists(DataFolder + "\\" + appUpdateInstallerFileName))
+				{
+					_appUpdateInstallerPath = DataFolder + "\\" + appUpdateInstallerFileName;
+				}
+
+				// Null while the friends awaiting confirmation have not been answered since the
+				// last sync.
+				_confirmedFriendsStr = _properties.GetProp(DataMgr.ConfirmedFriendsProp);
+				_notConfirmedFriendsStr = _properties.GetProp(DataMgr.NotConfirmedFriendsProp);
+
+				_newBlockedUserIDs = GetUserBlockProp(DataMgr.BlockedUsersProp);
+				_newUnblockedUserIDs = GetUserBlockProp(DataMgr.UnblockedUsersProp);
+
+				_profiles = new Hashtable();
+				_friends = new Hashtable();
+				_unconfirmedFriends = new Hashtable();
+				_nonUserFriends = new ArrayList();
+				_blockedUserIDs = new ArrayList();
+				LoadProfiles();
+				LoadFriends();
+
+				_isOpen = true;
+
+				if (_logger.IsDebugEnabled)
+				{
+					_logger.Debug(ToDebugString());
+				}
+			}
+			catch (Exception exc)
+			{
+				_logger.Error(new ExceptionInfo(exc));
+
+				// Nothing is saved: the store is dropped as it was read.
+				_properties = null;
+				if (_picture != null)
+				{
+					_picture.Dispose();
+					_picture = null;
+				}
+
+				_valsazaID = User.InvalidUserID;
+			}
+		}
+
+		/// <summary>
 		/// Saves the property store before closing it and drops all cached collections. Calling it
 		/// again after closing does nothing, because of the IsOpen check.
 		/// </summary>
@@ -447,6 +538,34 @@ namespace Valsaza
 			}
 
 			_properties.PutProp(prop, userIDStr.ToString());
+		}
+
+		private IList GetUserBlockProp(string prop)
+		{
+			// Reads the space-separated list that PutUserBlockProp writes, e.g. "3 7".
+			IList ids = new ArrayList();
+			foreach (string id in _properties.GetStringProp(prop, "").Split(' '))
+			{
+				if (id.Length != 0)
+				{
+					ids.Add(Int32.Parse(id));
+				}
+			}
+
+			return ids;
+		}
+
+		private DateTime GetDateTimeProp(string prop)
+		{
+			// Times are written as short date plus long time text in the current culture (see
+			// LastSyncTime and SyncMgr.EndSync); a time never written reads as DateTime(0).
+			string value = _properties.GetProp(prop);
+			if (value == null)
+			{
+				return new DateTime(0);
+			}
+
+			return DateTime.Parse(value);
 		}
 
 		private App _app;

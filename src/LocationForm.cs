@@ -169,7 +169,7 @@ namespace Valsaza
 					_app.JabberMgr.OnStateChanged -= _jabberStateChangedHandler;
 				}
 
-			} else if (newState == JabberMgr.JabberState.Disconnected) {
+			} else if (newState == JabberMgr.JabberState.NotConnected) {
 				this.Visible = false;
 				MessageBox.Show(this, _app.ResourceMgr.GetString("LocationConnectFailedError"), App.Name, MessageBoxButtons.OK, MessageBoxIcon.Error);
 				this.DialogResult = DialogResult.Cancel;

@@ -6,6 +6,7 @@ using System.ServiceProcess;
 using System.Text;
 using Thread = System.Threading.Thread;
 using log4net;
+using Rendezvous;
 
 namespace Valsaza {
 
