@@ -4,4 +4,4 @@ set -euo pipefail
 export DEBIAN_FRONTEND=noninteractive
 apt-get update
 apt-get install -y mono-devel libgdiplus xvfb xauth gcc libc6-dev \
-    ejabberd openssl ca-certificates
+    ejabberd openssl ca-certificates ca-certificates-mono
