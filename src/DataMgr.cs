@@ -264,9 +264,9 @@ namespace Valsaza
 				int total = 0;
 				foreach (Profile profile in Profiles)
 				{
-					// Counts match items across every profile. With no profiles loaded the total
-					// is 0.
-					total += profile.Items.Count;
+					// Counts the match records (users matching a profile) across every profile.
+					// With no profiles loaded the total is 0.
+					total += profile.MatchCount;
 				}
 
 				return total;

@@ -71,7 +71,6 @@ namespace Valsaza
 			// 
 			this.AutoScaleBaseSize = new System.Drawing.Size(5, 14);
 			this.ClientSize = new System.Drawing.Size(296, 96);
-			this.ControlBox = false;
 			this.Controls.Add(this._cancelButton);
 			this.Controls.Add(this._statusLabel);
 			this.Font = new System.Drawing.Font("Tahoma", 8.25F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((System.Byte)(0)));

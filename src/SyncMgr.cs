@@ -364,7 +364,7 @@ using log4net;
 			{	
 			  _logger.Debug(new ExceptionInfo(webException));
 				_state = SyncState.SyncFailed;
-				EndSync("Valsaza could not connect to the server. Please try again later.");
+				EndSync(_isCancelled ? "Sync cancelled." : "Valsaza could not connect to the server. Please try again later.");
 			}
 			catch(Exception exception)
 			{	
