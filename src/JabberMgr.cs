@@ -308,6 +308,7 @@ namespace Valsaza
 		private Hashtable             _macInfos;
 		private bool                  _isScanningMacs;
 		private ExpatReader           _reader;
+		private string                _location;
 
 		public JabberMgr(App app)
 		{
@@ -376,6 +377,29 @@ namespace Valsaza
 		public JabberState State
 		{
 			get { return _state; }
+		}
+
+		/// <summary>
+		/// The location chosen in the Location dialog (null for none). Its room is entered as
+		/// well as the Nearby room, and the room of the previous location is left.
+		/// </summary>
+		public string Location
+		{
+			get { return _location; }
+			set
+			{
+				if (_location != null)
+				{
+					XmlDocument doc = new XmlDocument();
+					XmlElement presenceElem = doc.CreateElement("presence");
+					presenceElem.SetAttribute("to", GetRoomID(_location)+"@"+ConferenceServer+"/"+_app.DataMgr.ValsazaID);
+					presenceElem.SetAttribute("type", "unavailable");
+					OutputData(presenceElem.OuterXml);
+				}
+				_location = value;
+				if (_location != null)
+					UpdateRoomPresence(GetRoomID(_location)+"@"+ConferenceServer+"/"+_app.DataMgr.ValsazaID);
+			}
 		}
 
 		/// <summary>
@@ -840,7 +864,8 @@ namespace Valsaza
 			}
 			finally
 			{
-				if (IsOpen)
+				// Only a failed connect (the catch cleared _tcpClient) is not connected.
+				if (IsOpen && _tcpClient == null)
 				{
 					SetState(JabberState.NotConnected);
 					EnableConnectTimer();
@@ -895,10 +920,18 @@ namespace Valsaza
 						}
 					}
 					byte[] bytes;
-					lock (_outputBufferLock)
+					try
 					{
-						bytes = Encoding.UTF8.GetBytes(_outputBuffer.ToString());
-						_outputBuffer.Length = 0;
+						lock (_outputBufferLock)
+						{
+							bytes = Encoding.UTF8.GetBytes(_outputBuffer.ToString());
+							_outputBuffer.Length = 0;
+						}
+					}
+					catch (ThreadInterruptedException)
+					{
+						// OutputData also interrupts this thread while it waits for the lock.
+						continue;
 					}
 					_tcpClient.GetStream().Write(bytes, 0, bytes.Length);
 				}
