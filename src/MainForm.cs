@@ -66,6 +66,7 @@ namespace Valsaza {
         private MenuItem _separatorUserMenuItem;
         private MenuItem _presenceMenuItem;
         private MenuItem _proximityMenuItem;
+        private MenuItem _locationMenuItem;
         private LinkLabel _emptyListLinkLabel;
         private App _app;
         private Icon _greenDataIcon;
@@ -688,6 +689,7 @@ namespace Valsaza {
             _unblockAllMenuItem = new MenuItem();
             _presenceMenuItem = new MenuItem();
             _proximityMenuItem = new MenuItem();
+            _locationMenuItem = new MenuItem();
             _toolsMenuItem = new MenuItem();
             _accountMenuItem = new MenuItem();
             _optionsMenuItem = new MenuItem();
@@ -878,7 +880,8 @@ namespace Valsaza {
             //
             _presenceMenuItem.Index = 2;
             _presenceMenuItem.MenuItems.AddRange(new MenuItem[] {
-                _proximityMenuItem});
+                _proximityMenuItem,
+                _locationMenuItem});
             _presenceMenuItem.Text = "&Presence";
             _presenceMenuItem.Popup += new EventHandler(OnPresenceMenuPopup);
             //
@@ -887,6 +890,12 @@ namespace Valsaza {
             _proximityMenuItem.Index = 0;
             _proximityMenuItem.Text = "&Enter Proximity Mode";
             _proximityMenuItem.Click += new EventHandler(OnProximityModeMenuItemClick);
+            //
+            // _locationMenuItem
+            //
+            _locationMenuItem.Index = 1;
+            _locationMenuItem.Text = "&Location...";
+            _locationMenuItem.Click += new EventHandler(OnLocationMenuItemClick);
             //
             // _toolsMenuItem
             //
@@ -1429,9 +1438,12 @@ namespace Valsaza {
         /// Window positions and info-form visibility are saved before the info form is disposed.
         /// </summary>
         private void OnClosing(object sender, CancelEventArgs e) {
-            _app.SettingsMgr.MainFormPos = Bounds;
-            _app.SettingsMgr.InfoFormPos = _userInfoForm.Bounds;
-            _app.SettingsMgr.InfoFormVisible = _userInfoForm.Visible;
+            // Application.Exit raises Closing too, also after a failed App.Open closed the settings.
+            if (_app.SettingsMgr.IsOpen) {
+                _app.SettingsMgr.MainFormPos = Bounds;
+                _app.SettingsMgr.InfoFormPos = _userInfoForm.Bounds;
+                _app.SettingsMgr.InfoFormVisible = _userInfoForm.Visible;
+            }
             UnsubscribeEvents();
             _app.ChatMgr.CloseAllChatForms();
             _userInfoForm.Dispose();
@@ -1512,6 +1524,17 @@ namespace Valsaza {
                 }
             }
             new AdHocConnectForm(_app).ShowDialog(this);
+        }
+
+        /// <summary>
+        /// The location chosen last in this run is kept by JabberMgr; "None" leaves the location's room.
+        /// </summary>
+        private void OnLocationMenuItemClick(object sender, EventArgs e) {
+            LocationForm locationForm = new LocationForm(_app);
+            locationForm.SelectedLocation = _app.JabberMgr.Location;
+            if (locationForm.ShowDialog(this) == DialogResult.OK) {
+                _app.JabberMgr.Location = "None".Equals(locationForm.SelectedLocation) ? null : locationForm.SelectedLocation;
+            }
         }
 
         private void OnOptionsMenuItemClick(object sender, EventArgs e) {
