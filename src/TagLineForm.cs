@@ -73,7 +73,6 @@ namespace Valsaza
 			// _tagLineTextBox
 			// 
 			this._tagLineTextBox.Location = new System.Drawing.Point(64, 8);
-			this._tagLineTextBox.MaxLength = 80;
 			this._tagLineTextBox.Name = "_tagLineTextBox";
 			this._tagLineTextBox.Size = new System.Drawing.Size(240, 21);
 			this._tagLineTextBox.TabIndex = 1;
