@@ -962,8 +962,7 @@ namespace Valsaza
 				try
 				{
 					return ActiveControl == _inputTextBox && 
-					Clipboard.GetDataObject().GetDataPresent(
-					DataFormats.Text);
+					Clipboard.ContainsText();
 				}
 				catch(ExternalException)
 				{
@@ -1290,7 +1289,7 @@ namespace Valsaza
 		private void OnKeyPress(object sender, 
 			System.Windows.Forms.KeyPressEventArgs e)
 		{
-			if(StringUtils.NewLine.IndexOf(e.KeyChar, 0) == -1)
+			if("\r\n".IndexOf(e.KeyChar, 0) == -1)
 			{
 				if(_connectionStatus == ConnectionStatus.Connected)
 				{

@@ -34,7 +34,7 @@ namespace Valsaza
 			
 			// The ellipsis width is reserved up front so the appended ellipsis still fits within
 			// the given width.
-			SizeF size = new SizeF(width-ellipsisWidth, height);
+			SizeF size = new SizeF(width-ellipsisWidth, Math.Max(height, grx.MeasureString(str, ctrl.Font).Height));
 			strFormat.Trimming = StringTrimming.EllipsisCharacter;
 			
 			grx.MeasureString(str, ctrl.Font, size, strFormat, out charCount, out linesFilled);

@@ -217,6 +217,9 @@ namespace Rendezvous
 				Hashtable known = new Hashtable();
 				while (!sdRef._disposed)
 				{
+					// The first answers come a poll later, as the responder's come after a round
+					// trip: the caller has finished starting by then.
+					Thread.Sleep(PollMillis);
 					Hashtable seen = new Hashtable();
 					foreach (string path in Directory.GetFiles(Folder, "*" + FileExtension))
 					{
@@ -247,7 +250,6 @@ namespace Rendezvous
 						}
 					}
 					known = seen;
-					Thread.Sleep(PollMillis);
 				}
 			});
 		}
