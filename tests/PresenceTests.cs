@@ -194,12 +194,6 @@ namespace Valsaza.Tests
 		[Fact]
 		public void DirectChatCarriesMessagesTypingAndPicturesUntilOneSideCloses()
 		{
-			// xunit runs a shadow copy of the program; its user32 stand-in goes beside it.
-			string user32 = Path.Combine(Path.GetDirectoryName(typeof(App).Assembly.Location), "libuser32.so");
-			if (!File.Exists(user32))
-			{
-				File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "libuser32.so"), user32);
-			}
 			App a, b;
 			User ben = Pair(7401, out a, out b);
 			a.ChatMgr.StartChat(ben, null);
