@@ -23,12 +23,7 @@ namespace Valsaza.Tests
 
 		public SyncTests()
 		{
-			string dir = AppDomain.CurrentDomain.BaseDirectory;
-			while (!File.Exists(Path.Combine(dir, "Valsaza.csproj")))
-			{
-				dir = Path.GetDirectoryName(dir);
-			}
-			File.Copy(Path.Combine(dir, "stubs/syncserver/data/alice/friends.xml"), AliceFriends, true);
+			File.Copy(Path.Combine(TestApp.RepoDir, "stubs/syncserver/data/alice/friends.xml"), AliceFriends, true);
 			_app = TestApp.Create(TestApp.NewUserDir());
 			TestApp.SetAccount(_app, "alice", "alicepw");
 			_app.SyncMgr.Open();

@@ -46,6 +46,20 @@ namespace Valsaza.Tests
 			return app;
 		}
 
+		/// <summary>The repository's folder, the one that holds Valsaza.csproj.</summary>
+		public static string RepoDir
+		{
+			get
+			{
+				string dir = AppDomain.CurrentDomain.BaseDirectory;
+				while (!File.Exists(Path.Combine(dir, "Valsaza.csproj")))
+				{
+					dir = Path.GetDirectoryName(dir);
+				}
+				return dir;
+			}
+		}
+
 		/// <summary>A new, empty user folder.</summary>
 		public static string NewUserDir()
 		{
@@ -110,13 +124,8 @@ namespace Valsaza.Tests
 	{
 		public ServersFixture()
 		{
-			string dir = AppDomain.CurrentDomain.BaseDirectory;
-			while (!File.Exists(Path.Combine(dir, "Valsaza.csproj")))
-			{
-				dir = Path.GetDirectoryName(dir);
-			}
 			ProcessStartInfo info = new ProcessStartInfo("bash", "stubs/start-servers.sh");
-			info.WorkingDirectory = dir;
+			info.WorkingDirectory = TestApp.RepoDir;
 			info.UseShellExecute = false;
 			using (Process process = Process.Start(info))
 			{
