@@ -150,6 +150,14 @@ namespace Valsaza.Tests
 			bob.JabberMgr.Location = "Cafe";
 			alice.JabberMgr.Location = "Cafe";
 			Assert.True(TestApp.WaitFor(() => froms.Contains("cafe@conference.localhost/102 "), 10000));
+			// The directory names the location alice is in by its plain title and holds no Nearby room.
+			JabberMgr.DirectoryIQ directory = null;
+			alice.JabberMgr.OnDirectoryIQ += delegate(JabberMgr.DirectoryIQ iq) { directory = iq; };
+			alice.JabberMgr.GetDirectory();
+			Assert.True(TestApp.WaitFor(() => directory != null, 10000));
+			ArrayList rooms = new ArrayList(directory.Rooms);
+			rooms.Sort();
+			Assert.Equal("Cafe Library", string.Join(" ", rooms.ToArray()));
 			alice.JabberMgr.Location = "Library";
 			Assert.True(TestApp.WaitFor(() => froms.Contains("cafe@conference.localhost/101 unavailable")
 				&& froms.Contains("library@conference.localhost/101 "), 10000));

@@ -17,6 +17,7 @@ namespace Valsaza.Tests
 	{
 		private const string AliceFolder = "/tmp/valsaza-servers/data/alice";
 		private readonly App _app;
+		private App _bob;
 		private readonly List<string> _texts = new List<string>();
 		private SyncMgr.SyncType _type;
 		private SyncMgr.SyncState _state;
@@ -34,6 +35,12 @@ namespace Valsaza.Tests
 			_app.SyncMgr.Close();
 			_app.DataMgr.Close();
 			_app.MainForm.Dispose();
+			if (_bob != null)
+			{
+				_bob.SyncMgr.Close();
+				_bob.DataMgr.Close();
+				_bob.MainForm.Dispose();
+			}
 		}
 
 		private static string AliceFriends
@@ -42,11 +49,12 @@ namespace Valsaza.Tests
 		}
 
 		/// <summary>
-		/// Runs a sync to its end; a data sync that succeeds is installed and opened as
-		/// App.OnSyncProgress does.
+		/// Runs a sync of alice's App, or of another, to its end; a data sync that succeeds is
+		/// installed and opened as App.OnSyncProgress does.
 		/// </summary>
-		private SyncMgr.SyncState Sync(Action start)
+		private SyncMgr.SyncState Sync(Action start, App app = null)
 		{
+			app = app ?? _app;
 			_texts.Clear();
 			_state = SyncMgr.SyncState.SyncInProgress;
 			SyncMgr.ProgressHandler handler = delegate(SyncMgr.SyncType type, SyncMgr.SyncState state, string status)
@@ -62,16 +70,16 @@ namespace Valsaza.Tests
 			Assert.True(ended);
 			if (_type == SyncMgr.SyncType.Data && _state == SyncMgr.SyncState.SyncSucceeded)
 			{
-				_app.DataMgr.Close();
-				_app.SyncMgr.InstallNewDataFolder();
-				_app.DataMgr.Open();
+				app.DataMgr.Close();
+				app.SyncMgr.InstallNewDataFolder();
+				app.DataMgr.Open();
 			}
 			return _state;
 		}
 
-		private SyncMgr.SyncState Sync(SyncMgr.SyncType type)
+		private SyncMgr.SyncState Sync(SyncMgr.SyncType type, App app = null)
 		{
-			return Sync(() => _app.SyncMgr.Sync(type));
+			return Sync(() => (app ?? _app).SyncMgr.Sync(type), app);
 		}
 
 		[Fact]
@@ -127,16 +135,29 @@ namespace Valsaza.Tests
 		[Fact]
 		public void BlockedAndUnblockedUsersReachTheServer()
 		{
+			_bob = TestApp.Create(TestApp.NewUserDir());
+			TestApp.SetAccount(_bob, "bob", "bobpw");
+			_bob.SyncMgr.Open();
+			Sync(SyncMgr.SyncType.Data, _bob);
 			Sync(SyncMgr.SyncType.Data);
 			_app.DataMgr.BlockUser(new User(_app, 102, "Bob Baker", 0, "", Profile.InvalidProfileID, 0, "bob", 1, 0));
 			Sync(SyncMgr.SyncType.Data);
 			Assert.Contains("<block id=\"102\"", File.ReadAllText(AliceFriends));
 			Assert.True(_app.DataMgr.IsBlockedUserID(102));
+			// The block works both ways: bob's status check sees it and his sync blocks alice.
+			Sync(SyncMgr.SyncType.Status, _bob);
+			Assert.True(_bob.SyncMgr.ServerHasNewData);
+			Sync(SyncMgr.SyncType.Data, _bob);
+			Assert.True(_bob.DataMgr.IsBlockedUserID(101));
 
 			_app.DataMgr.UnblockAllUsers();
 			Sync(SyncMgr.SyncType.Data);
 			Assert.DoesNotContain("<block", File.ReadAllText(AliceFriends));
 			Assert.Equal(0, _app.DataMgr.NumBlockedUsers);
+			Sync(SyncMgr.SyncType.Status, _bob);
+			Assert.True(_bob.SyncMgr.ServerHasNewData);
+			Sync(SyncMgr.SyncType.Data, _bob);
+			Assert.Equal(0, _bob.DataMgr.NumBlockedUsers);
 		}
 
 		[Fact]

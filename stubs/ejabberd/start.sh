@@ -36,6 +36,8 @@ fi
 
 mkdir -p "$CONF" "$DIR/spool" "$DIR/logs"
 cp "$HERE/ejabberd.yml" "$HERE/ejabberdctl.cfg" /etc/ejabberd/inetrc "$CONF/"
+# The module for the directory reply, loaded from $CONF (-pa in ejabberdctl.cfg).
+erlc -I /usr/lib/erlang/lib/p1_xmpp-*/include -o "$CONF" "$HERE/mod_valsaza_rooms.erl"
 [ -s "$CONF/cookie" ] || head -c 24 /dev/urandom | base64 | tr -dc 'A-Za-z0-9' > "$CONF/cookie"
 chmod 400 "$CONF/cookie"
 chown -R ejabberd:ejabberd "$DIR"

@@ -281,9 +281,9 @@ namespace Valsaza.Stubs
 
 		/// <summary>
 		/// The account's change stamp: the newest write time of its folder (files added or removed)
-		/// and of its files.
+		/// and of its files, and the accounts that block it.
 		/// </summary>
-		private static string GetDataStamp(string accountFolder)
+		private string GetDataStamp(string accountFolder)
 		{
 			long stamp = Directory.GetLastWriteTimeUtc(accountFolder).Ticks;
 			foreach (string path in Directory.GetFiles(accountFolder))
@@ -291,7 +291,42 @@ namespace Valsaza.Stubs
 				stamp = Math.Max(stamp, File.GetLastWriteTimeUtc(path).Ticks);
 			}
 
-			return stamp.ToString();
+			return stamp + " " + String.Join(" ", GetBlockerIDs(accountFolder));
+		}
+
+		/// <summary>
+		/// The client IDs of the other accounts whose friends.xml blocks this account: a block
+		/// hides both users from each other, so the account is served a block of each of them.
+		/// </summary>
+		private string[] GetBlockerIDs(string accountFolder)
+		{
+			string clientID = ReadAccount(accountFolder).GetAttribute("clientID");
+			ArrayList ids = new ArrayList();
+			foreach (string folder in Directory.GetDirectories(_dataFolder))
+			{
+				string path = Path.Combine(folder, "friends.xml");
+				if (Path.GetFileName(folder) == Path.GetFileName(accountFolder) || !File.Exists(path) || !File.Exists(Path.Combine(folder, "account.xml")))
+				{
+					continue;
+				}
+
+				XmlDocument friends = new XmlDocument();
+				friends.Load(path);
+				if (friends.DocumentElement.SelectSingleNode("block[@id='" + clientID + "']") != null)
+				{
+					ids.Add(ReadAccount(folder).GetAttribute("clientID"));
+				}
+			}
+
+			ids.Sort();
+			return (string[])ids.ToArray(typeof(string));
+		}
+
+		private static XmlElement ReadAccount(string accountFolder)
+		{
+			XmlDocument account = new XmlDocument();
+			account.Load(Path.Combine(accountFolder, "account.xml"));
+			return account.DocumentElement;
 		}
 
 		/// <summary>
@@ -383,13 +418,11 @@ namespace Valsaza.Stubs
 
 		/// <summary>
 		/// Puts the account's properties and files: XML and .dat files for the client to encrypt,
-		/// pictures plain.
+		/// pictures plain; friends.xml also blocks the accounts that block this one.
 		/// </summary>
-		private static string PutAccount(XmlDocument response, string accountFolder)
+		private string PutAccount(XmlDocument response, string accountFolder)
 		{
-			XmlDocument account = new XmlDocument();
-			account.Load(Path.Combine(accountFolder, "account.xml"));
-			XmlElement accountElem = account.DocumentElement;
+			XmlElement accountElem = ReadAccount(accountFolder);
 			PutProperty(response, ClientIDProp, accountElem.GetAttribute("clientID"));
 			PutProperty(response, FullNameProp, accountElem.GetAttribute("fullName"));
 			for (int i = 0; i < IntervalProps.Length; i++)
@@ -424,6 +457,19 @@ namespace Valsaza.Stubs
 						XmlDocument doc = new XmlDocument();
 						doc.XmlResolver = null;
 						doc.Load(path);
+						if (Path.GetFileName(path) == "friends.xml")
+						{
+							foreach (string id in GetBlockerIDs(accountFolder))
+							{
+								if (doc.DocumentElement.SelectSingleNode("block[@id='" + id + "']") == null)
+								{
+									XmlElement block = doc.CreateElement("block");
+									block.SetAttribute("id", id);
+									doc.DocumentElement.AppendChild(block);
+								}
+							}
+						}
+
 						file.SetAttribute("format", "xml");
 						file.SetAttribute("encrypt", "true");
 						file.AppendChild(response.ImportNode(doc.DocumentElement, true));
