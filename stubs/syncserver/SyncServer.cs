@@ -246,7 +246,7 @@ namespace Valsaza.Stubs
 			}
 			else if (StatusCheckStep.Equals(step))
 			{
-				bool hasNewData = !GetDataStamp(accountFolder).Equals(props[DataStampProp]);
+				bool hasNewData = !GetDataStamp(accountFolder, GetBlockerIDs(accountFolder)).Equals(props[DataStampProp]);
 				PutProperty(response, ServerHasNewDataProp, hasNewData ? "true" : "false");
 				PutProperty(response, StatusProp, hasNewData ? "New data is waiting on the server." : "Your data is up to date.");
 				PutProperty(response, RequestProp, "end");
@@ -281,9 +281,9 @@ namespace Valsaza.Stubs
 
 		/// <summary>
 		/// The account's change stamp: the newest write time of its folder (files added or removed)
-		/// and of its files, and the accounts that block it.
+		/// and of its files, and the accounts that block it (GetBlockerIDs).
 		/// </summary>
-		private string GetDataStamp(string accountFolder)
+		private static string GetDataStamp(string accountFolder, string[] blockerIDs)
 		{
 			long stamp = Directory.GetLastWriteTimeUtc(accountFolder).Ticks;
 			foreach (string path in Directory.GetFiles(accountFolder))
@@ -291,7 +291,7 @@ namespace Valsaza.Stubs
 				stamp = Math.Max(stamp, File.GetLastWriteTimeUtc(path).Ticks);
 			}
 
-			return stamp + " " + String.Join(" ", GetBlockerIDs(accountFolder));
+			return stamp + " " + String.Join(" ", blockerIDs);
 		}
 
 		/// <summary>
@@ -368,12 +368,7 @@ namespace Valsaza.Stubs
 
 			foreach (int id in GetIDs(props, BlockedUsersProp, note))
 			{
-				if (root.SelectSingleNode("block[@id='" + id + "']") == null)
-				{
-					XmlElement block = friends.CreateElement("block");
-					block.SetAttribute("id", id.ToString());
-					root.AppendChild(block);
-				}
+				AddBlock(friends, id.ToString());
 			}
 
 			foreach (int id in GetIDs(props, UnblockedUsersProp, note))
@@ -390,6 +385,17 @@ namespace Valsaza.Stubs
 			}
 
 			return note.ToString();
+		}
+
+		/// <summary>Adds a block element for the user ID to friends.xml, unless it has one.</summary>
+		private static void AddBlock(XmlDocument friends, string id)
+		{
+			if (friends.DocumentElement.SelectSingleNode("block[@id='" + id + "']") == null)
+			{
+				XmlElement block = friends.CreateElement("block");
+				block.SetAttribute("id", id);
+				friends.DocumentElement.AppendChild(block);
+			}
 		}
 
 		private static ArrayList GetIDs(Hashtable props, string name, StringBuilder note)
@@ -423,6 +429,7 @@ namespace Valsaza.Stubs
 		private string PutAccount(XmlDocument response, string accountFolder)
 		{
 			XmlElement accountElem = ReadAccount(accountFolder);
+			string[] blockerIDs = GetBlockerIDs(accountFolder);
 			PutProperty(response, ClientIDProp, accountElem.GetAttribute("clientID"));
 			PutProperty(response, FullNameProp, accountElem.GetAttribute("fullName"));
 			for (int i = 0; i < IntervalProps.Length; i++)
@@ -437,7 +444,7 @@ namespace Valsaza.Stubs
 				}
 			}
 
-			PutProperty(response, DataStampProp, GetDataStamp(accountFolder));
+			PutProperty(response, DataStampProp, GetDataStamp(accountFolder, blockerIDs));
 
 			foreach (string pattern in DataFilePatterns)
 			{
@@ -459,14 +466,9 @@ namespace Valsaza.Stubs
 						doc.Load(path);
 						if (Path.GetFileName(path) == "friends.xml")
 						{
-							foreach (string id in GetBlockerIDs(accountFolder))
+							foreach (string id in blockerIDs)
 							{
-								if (doc.DocumentElement.SelectSingleNode("block[@id='" + id + "']") == null)
-								{
-									XmlElement block = doc.CreateElement("block");
-									block.SetAttribute("id", id);
-									doc.DocumentElement.AppendChild(block);
-								}
+								AddBlock(doc, id);
 							}
 						}
 
