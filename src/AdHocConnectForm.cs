@@ -86,6 +86,7 @@ namespace Valsaza
 			this.ShowInTaskbar = false;
 			this.StartPosition = System.Windows.Forms.FormStartPosition.CenterParent;
 			this.Text = "Proximity";
+			this.Closing += new System.ComponentModel.CancelEventHandler(this.OnClosing);
 			this.Load += new System.EventHandler(this.OnLoad);
 			this.ResumeLayout(false);
 
@@ -95,6 +96,18 @@ namespace Valsaza
 		private void OnCancelButtonClick(object sender, System.EventArgs e)
 		{
 			Cancel();
+		}
+
+		/// <summary>
+		/// The close box, while the timer still runs and no network is made, gives up as Cancel
+		/// does.
+		/// </summary>
+		private void OnClosing(object sender, System.ComponentModel.CancelEventArgs e)
+		{
+			if (_timer.Enabled && DialogResult != System.Windows.Forms.DialogResult.OK)
+			{
+				Cancel();
+			}
 		}
 
 		private void OnLoad(object sender, System.EventArgs e)

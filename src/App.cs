@@ -709,7 +709,8 @@ namespace Valsaza
         /// </summary>
         private void WriteCrashLog()
         {
-            string crashLogFilePath = this.DataMgr.DataFolder + @"\crash.log";
+            // The managers may not exist yet when the crash comes during startup.
+            string crashLogFilePath = UserFolder + @"\data\crash.log";
 
             // buffer environment info
             StringBuilder info = new StringBuilder();
@@ -717,7 +718,7 @@ namespace Valsaza
             info.Append("   OS=" + Environment.OSVersion + StringUtils.NewLine);
             info.Append("   .NET=" + Environment.Version + StringUtils.NewLine);
             info.Append("   Valsaza=" + Version + StringUtils.NewLine);
-            if (this.NdisMgr.IsOpen)
+            if (_ndisMgr != null && _ndisMgr.IsOpen)
             {
                 info.Append(this.NdisMgr.AdaptersInfo);
             }
@@ -1013,6 +1014,8 @@ namespace Valsaza
                     }
                     catch
                     {
+                        // No installer runs, so the program is not closed for one.
+                        return false;
                     }
                     return true;
                 }

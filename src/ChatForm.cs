@@ -322,6 +322,13 @@ namespace Valsaza
 				components.Dispose();
 			}
 
+			if(disposing)
+			{
+				_msgFont.Dispose();
+				_promptFont.Dispose();
+				_spacerFont.Dispose();
+			}
+
 			base.Dispose(disposing);
 		}
 
@@ -782,11 +789,7 @@ namespace Valsaza
 			{
 				_outputBuffer.Append(s);
 				
-				if(_outputThread != null && 
-					(_outputThread.ThreadState & System.Threading.ThreadState.WaitSleepJoin) != 0)
-				{
-					_outputThread.Interrupt();
-				}
+				Monitor.Pulse(_outputBufferLock);
 			}
 		}
 		
@@ -892,17 +895,22 @@ namespace Valsaza
 		{
 			while(true)
 			{
-				if(_outputBuffer.Length == 0)
+				// The check and the wait are under the lock that new output is added under, so
+				// output added in between is not missed.
+				lock(_outputBufferLock)
 				{
-					try
+					if(_outputBuffer.Length == 0)
 					{
-						Thread.Sleep(Timeout.Infinite);
-					}
-					catch(ThreadInterruptedException)
-					{
-						if(_outputBuffer.Length == 0)
+						try
 						{
-							break;
+							Monitor.Wait(_outputBufferLock);
+						}
+						catch(ThreadInterruptedException)
+						{
+							if(_outputBuffer.Length == 0)
+							{
+								break;
+							}
 						}
 					}
 				}
@@ -1258,6 +1266,7 @@ namespace Valsaza
 				{
 					isClosed = true;
 				}
+				cf.Dispose();
 			}
 			
 			if(_socket != null)
@@ -1321,6 +1330,9 @@ namespace Valsaza
 		{
 			UpdateUserPictureBox();
 
+			// Set first, so that AppendInput shows the queued messages instead of queuing them again.
+			_isFormLoaded = true;
+
 			if(_queuedInput != null)
 			{
 				lock(_queuedInputLock)
@@ -1340,8 +1352,6 @@ namespace Valsaza
 			_userUpdatedHandler = new PresenceMgr.UserUpdatedHandler(
 				OnUserUpdated);
 			_app.PresenceMgr.OnUserUpdated += _userUpdatedHandler;
-			
-			_isFormLoaded = true;
 		}
 
 		private void OnSendButtonClick(object sender, System.EventArgs e)
@@ -1398,6 +1408,7 @@ namespace Valsaza
 					{
 						SendPicture();
 					}
+					wf.Dispose();
 				}
 				else
 				{
@@ -1423,6 +1434,7 @@ namespace Valsaza
 					location.Y - upf.Height / 2);
 				
 				upf.ShowDialog(this);
+				upf.Dispose();
 			}
 		}
 

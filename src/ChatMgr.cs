@@ -68,7 +68,11 @@ namespace Valsaza
             	}
             	catch {
             	}
-				listenerThread.Join();
+				// The listener may be waiting for this thread to start a chat, so this thread's
+				// messages run while it ends.
+				while (!listenerThread.Join(50)) {
+					Application.DoEvents();
+				}
             }
 
 			ChatForm.OnFormClosed -= _onChatFormClosed;
@@ -99,7 +103,7 @@ namespace Valsaza
 		}
 
 		public int ServicePort {
-			get { return (_socket != null) ? ((IPEndPoint)_socket.LocalEndPoint).Port : -1; }
+			get { Socket socket = _socket; return (socket != null) ? ((IPEndPoint)socket.LocalEndPoint).Port : -1; }
 		}
 		public IList ActiveChats {
 			get {
@@ -125,7 +129,7 @@ namespace Valsaza
 		public void StartChat(User user, Socket socket)
 		{
 			if (Thread.CurrentThread != _app.MainThread) {
-				_app.MainForm.ControlInvoker.Invoke(new MethodCallInvoker(StartChat), new object[] { null, socket });
+				_app.MainForm.ControlInvoker.Invoke(new MethodCallInvoker(StartChat), new object[] { user, socket });
 				return;
 			}
 

@@ -20,8 +20,9 @@ namespace Valsaza
 			Regex regQuote = new Regex(@"^['""]?(.*?)['""]?$", RegexOptions.IgnoreCase|RegexOptions.Compiled);
 			string parameter = null;
 			foreach (string s in args) {
-				// Look for new parameters (-, /, or --) and a possible enclosed value (=,:)
-				string[] parts = regex.Split(s, 3);
+				// Look for new parameters (-, /, or --) and a possible enclosed value (=,:); an
+				// argument without such a start is a value, whatever it holds
+				string[] parts = Regex.IsMatch(s, @"^-{1,2}|^/") ? regex.Split(s, 3) : new string[] { s };
 				switch (parts.Length) {
 				case 1:		// Found a value (for the last parameter found (space separator))
 							if (parameter != null) {

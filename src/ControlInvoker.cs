@@ -38,7 +38,8 @@ namespace Valsaza
 				}
 				catch (InvalidOperationException e) {
 					_logger.Debug(new ExceptionInfo(e));
-					// Ignore this error
+					// Ignore this error, and drop the call that did not run
+					_argumentInvokeList.Clear();
 				}
 			}
 		}

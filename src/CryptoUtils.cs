@@ -44,10 +44,8 @@ namespace Valsaza
                 writer.Write(Encrypt(data, 0, data.Length, Key, IV)); 
 			}
 			finally {
-				try {
+				if (writer != null) {
 					writer.Close();
-				}
-				catch { 
 				}
 			}
 		}

@@ -379,7 +379,10 @@ namespace Valsaza
 			// unblock list, so the next sync clears them too.
 			foreach (int blockedUserID in _newBlockedUserIDs)
 			{
-				_newUnblockedUserIDs.Add(blockedUserID);
+				if (!_newUnblockedUserIDs.Contains(blockedUserID))
+				{
+					_newUnblockedUserIDs.Add(blockedUserID);
+				}
 			}
 
 			_newBlockedUserIDs.Clear();
@@ -400,12 +403,12 @@ namespace Valsaza
 		{
 			get
 			{
-				// This gives the same result as IsBlockedUserID summed over all IDs, provided no
-				// ID is in both the pending and the synced block list.
+				// This gives the same result as IsBlockedUserID summed over all IDs; an ID in both
+				// the pending and the synced block list counts once.
 				int count = _newBlockedUserIDs.Count;
 				foreach (int userID in _blockedUserIDs)
 				{
-					if (!_newUnblockedUserIDs.Contains(userID))
+					if (!_newUnblockedUserIDs.Contains(userID) && !_newBlockedUserIDs.Contains(userID))
 					{
 						count++;
 					}

@@ -39,9 +39,11 @@ namespace Valsaza
 		{
 			Assembly assembly = Assembly.GetExecutingAssembly();
 			string bitmapStreamName = App.Name + "." + name + ".bmp";
+			// A bitmap needs its stream while it lives, so a copy that needs none is returned.
 			using (Stream bitmapStream = assembly.GetManifestResourceStream(bitmapStreamName))
+			using (Bitmap bitmap = new Bitmap(bitmapStream))
 			{
-				return new Bitmap(bitmapStream);
+				return new Bitmap(bitmap);
 			}
 		}
 	}

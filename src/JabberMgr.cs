@@ -553,7 +553,9 @@ namespace Valsaza
 
 		public override void Characters(char[] text, int start, int length)
 		{
-			_inputElem.InnerText = _inputElem.InnerText + new string(text, start, length);
+			// Text between stanzas has no element; text is added beside any child elements.
+			if (_inputElem != null)
+				_inputElem.AppendChild(_inputDoc.CreateTextNode(new string(text, start, length)));
 		}
 
 		private void EnableConnectTimer(object[] args)
@@ -640,7 +642,10 @@ namespace Valsaza
 				// Make the thread abort if it is in a blocking operation
 				try { _tcpClient.GetStream().Close(); } catch {}
 				_tcpClient = null;
-				connectThread.Join();
+				// The connect thread may be waiting for this thread to run CreateIOThreads, so this
+				// thread's messages run while it ends.
+				while (!connectThread.Join(50))
+					Application.DoEvents();
 			}
 		}
 
@@ -836,8 +841,7 @@ namespace Valsaza
 			{
 				_logger.Debug("sent " + s);
 				_outputBuffer.Append(s);
-				if (_outputThread != null && (_outputThread.ThreadState & System.Threading.ThreadState.WaitSleepJoin) != 0)
-					_outputThread.Interrupt();
+				Monitor.Pulse(_outputBufferLock);
 			}
 		}
 
@@ -858,7 +862,7 @@ namespace Valsaza
 				_logger.Debug(new ExceptionInfo(e));
 				if (_tcpClient != null)
 				{
-					try { _tcpClient.GetStream().Close(); } catch {}
+					try { _tcpClient.Close(); } catch {}
 					_tcpClient = null;
 				}
 			}
@@ -908,15 +912,19 @@ namespace Valsaza
 			{
 				while (true)
 				{
-					if (_outputBuffer.Length == 0)
+					// The check and the wait are under the lock that OutputData appends under, so data
+					// appended in between is not missed.
+					lock (_outputBufferLock)
 					{
-						try
+						if (_outputBuffer.Length == 0)
 						{
-							// sleep infinity
-							Thread.Sleep(Timeout.Infinite);
-						}
-						catch (ThreadInterruptedException)
-						{
+							try
+							{
+								Monitor.Wait(_outputBufferLock);
+							}
+							catch (ThreadInterruptedException)
+							{
+							}
 						}
 					}
 					byte[] bytes;
@@ -930,7 +938,6 @@ namespace Valsaza
 					}
 					catch (ThreadInterruptedException)
 					{
-						// OutputData also interrupts this thread while it waits for the lock.
 						continue;
 					}
 					_tcpClient.GetStream().Write(bytes, 0, bytes.Length);

@@ -261,6 +261,7 @@ namespace Valsaza {
             }
             // When there is no profile banner, or its file gives no bitmap, the built-in banner is
             // shown and linked to the friends page.
+            Image oldBanner = _bannerPictureBox.Image;
             if (bitmap != null) {
                 _bannerPictureBox.Image = bitmap;
                 _bannerUrl = profile.BannerUrl;
@@ -269,6 +270,9 @@ namespace Valsaza {
                 _bannerUrl = "https://" + _app.SettingsMgr.WebServer + "/web-site/EditFriends.vm";
             }
             _bannerPictureBox.Cursor = _bannerUrl != null ? Cursors.Hand : Cursors.Default;
+            if (oldBanner != null) {
+                oldBanner.Dispose();
+            }
         }
 
         /// <summary>
@@ -1470,7 +1474,9 @@ namespace Valsaza {
         }
 
         private void OnAboutMenuItemClick(object sender, EventArgs e) {
-            new AboutForm(_app).ShowDialog(this);
+            using (AboutForm aboutForm = new AboutForm(_app)) {
+                aboutForm.ShowDialog(this);
+            }
         }
 
         private void OnRevealMenuItemClick(object sender, EventArgs e) {
@@ -1519,11 +1525,14 @@ namespace Valsaza {
                 DialogResult result = warningForm.ShowDialog(this);
                 // Ticking the dialog's save option stops this warning from being shown again.
                 _app.SettingsMgr.ShowEnterProximityModeWarning = !warningForm.SaveResponse;
+                warningForm.Dispose();
                 if (result != DialogResult.OK) {
                     return;
                 }
             }
-            new AdHocConnectForm(_app).ShowDialog(this);
+            using (AdHocConnectForm adHocConnectForm = new AdHocConnectForm(_app)) {
+                adHocConnectForm.ShowDialog(this);
+            }
         }
 
         /// <summary>
@@ -1535,6 +1544,7 @@ namespace Valsaza {
             if (locationForm.ShowDialog(this) == DialogResult.OK) {
                 _app.JabberMgr.Location = "None".Equals(locationForm.SelectedLocation) ? null : locationForm.SelectedLocation;
             }
+            locationForm.Dispose();
         }
 
         private void OnOptionsMenuItemClick(object sender, EventArgs e) {
@@ -1668,6 +1678,7 @@ namespace Valsaza {
                 Focus();
                 _app.PresenceMgr.TagLine = tagLineForm.TagLine;
             }
+            tagLineForm.Dispose();
         }
 
         private void OnFileMenuPopup(object sender, EventArgs e) {
@@ -1757,6 +1768,7 @@ namespace Valsaza {
             if (displayNameForm.ShowDialog(this) == DialogResult.OK) {
                 _app.PresenceMgr.DisplayNameType = displayNameForm.DisplayNameType;
             }
+            displayNameForm.Dispose();
         }
 
         /// <summary>

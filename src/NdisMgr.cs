@@ -292,7 +292,9 @@ namespace Valsaza {
 			try {
 				// WaitForExit blocks the caller until the net command exits. A failure to launch
 				// it is logged, not thrown.
-				Process.Start(pi).WaitForExit();
+				using (Process process = Process.Start(pi)) {
+					process.WaitForExit();
+				}
 			} catch (Exception e) {
 				_logger.Error(new ExceptionInfo(e));
 			}
@@ -303,7 +305,9 @@ namespace Valsaza {
 			pi.WindowStyle = ProcessWindowStyle.Hidden;
 			pi.Arguments = "stop wzcsvc";
 			try {
-				Process.Start(pi).WaitForExit();
+				using (Process process = Process.Start(pi)) {
+					process.WaitForExit();
+				}
 			} catch (Exception e) {
 				_logger.Error(new ExceptionInfo(e));
 			}
@@ -482,6 +486,8 @@ namespace Valsaza {
 					} else {
 						adapter.CloseAdapter();
 					}
+				} else if (adapter != null) {
+					adapter.CloseAdapter();
 				}
 			}
 

@@ -406,6 +406,7 @@ namespace Valsaza
 			_usernameTextBox.Text = _username;
 			_passwordTextBox.Text = _password;
 			_serverTextBox.Text = _server;
+			OnServerTextBoxTextChanged(_serverTextBox, EventArgs.Empty);
 			_runAtStartupCheckBox.Checked = _runAtStartup;
 			_startMinimizedCheckBox.Checked = _startMinimized;
 			_showFriendsCheckBox.Checked = _showFriendsNotifications;
@@ -471,7 +472,8 @@ namespace Valsaza
 
 		/// <summary>
 		/// Refills an emptied server box with the default server and selects it, so typing replaces
-		/// it. This also fires when OnLoad assigns a null or empty server.
+		/// it. OnLoad calls it too, since a null or empty server left in the empty box fires no
+		/// change.
 		/// </summary>
 		private void OnServerTextBoxTextChanged(object sender, EventArgs e)
 		{

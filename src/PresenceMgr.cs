@@ -449,7 +449,7 @@ namespace Valsaza {
 			if (record.ValsazaID != User.InvalidUserID && record.ValsazaID != _app.DataMgr.ValsazaID) {
 				// The port is swapped back from network to host order. Records carrying an invalid
 				// ID or our own ID are dropped, so we never list ourselves.
-				OnFoundUser(record.ValsazaID, record.FullName, record.Availability, record.TagLine, record.MatchProfileID, record.TimeStamp, hostName, interfaceIndex, IPAddress.NetworkToHostOrder((short)port));
+				OnFoundUser(record.ValsazaID, record.FullName, record.Availability, record.TagLine, record.MatchProfileID, record.TimeStamp, hostName, interfaceIndex, (ushort)IPAddress.NetworkToHostOrder((short)port));
 			}
 		}
 		

@@ -47,6 +47,7 @@ namespace Valsaza
 			}
 			
 			grx.Dispose();
+			strFormat.Dispose();
 			
 			return str;
 		}

@@ -343,11 +343,12 @@ using log4net;
 					stream.Write(buffer, 0, buffer.Length);
 					stream.Close();
 					
-					WebResponse response = request.GetResponse();
-					
 					XmlDocument responseDoc = new XmlDocument();
 					responseDoc.XmlResolver = null;
-					responseDoc.Load(response.GetResponseStream());
+					using(WebResponse response = request.GetResponse())
+					{
+						responseDoc.Load(response.GetResponseStream());
+					}
 					
 					HandleResponse(responseDoc);
     		}

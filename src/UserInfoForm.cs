@@ -88,13 +88,15 @@ namespace Valsaza {
 		}
 
         private void LoadUserInfo() {
-            if (_requestThread != null) {
-                _requestThread.Abort();
+            // The request thread clears the field when it ends, so it is read once.
+            Thread requestThread = _requestThread;
+            if (requestThread != null) {
+                requestThread.Abort();
                 try {
-                    _request.GetRequestStream().Close();
+                    _request.Abort();
                 }
                 catch {}
-                _requestThread.Join();
+                requestThread.Join();
             }
 
             if (_user != null) {
@@ -123,11 +125,11 @@ namespace Valsaza {
                              "&token="       + RequestToken;
 
                 _request = WebRequest.Create(url);
-                WebResponse response = _request.GetResponse();
-
                 XmlDocument doc = new XmlDocument();
                 doc.XmlResolver = null;
-                doc.Load(response.GetResponseStream());
+                using (WebResponse response = _request.GetResponse()) {
+                    doc.Load(response.GetResponseStream());
+                }
 
                 // insert all of the dynamic elements into the document
                 ExpandDoc(doc);
@@ -238,7 +240,7 @@ namespace Valsaza {
             sb.Append("<table cellpadding=\"0\" cellspacing=\"0\"><tr>");
 
             if (_user.PictureUrl != null)
-                sb.Append("<td><img src=\"" + StringUtils.EscapeHtml(_user.PictureUrl).Replace("\"", "&quot;") + "\" width=\"32\" height=\"32\">&nbsp;</td>");
+                sb.Append("<td><img src=\"" + StringUtils.EscapeHtml(_user.PictureUrl).Replace("\"", "&quot;") + "\" width=\"32\" height=\"32\"/>&#160;</td>");
 
             sb.Append("<td>");
             if (_user.FullName.Length != 0)

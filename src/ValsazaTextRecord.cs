@@ -159,6 +159,21 @@ namespace Valsaza {
 			}
 			rawProps.Add(System.Text.Encoding.UTF8.GetBytes("timeStamp=" + TimeStamp));
 
+			// An entry's length is one byte, so a longer entry is cut at the last whole character
+			// that fits in 255 bytes.
+			for (int i = 0; i < rawProps.Count; i++)
+			{
+				byte[] prop = (byte[])rawProps[i];
+				if (prop.Length > 255)
+				{
+					int length = 255;
+					while ((prop[length] & 0xC0) == 0x80) length--;
+					byte[] cut = new byte[length];
+					Array.Copy(prop, cut, length);
+					rawProps[i] = cut;
+				}
+			}
+
 			// Starts from the entry count to reserve one length byte per entry, e.g. entries of 4
 			// and 9 bytes need 2 + 13 = 15 bytes.
 			int dataLength = rawProps.Count;
@@ -173,8 +188,6 @@ namespace Valsaza {
 
 			foreach (byte[] prop in rawProps)
 			{
-				// The length is cast to a byte, so an entry over 255 bytes gets a wrong prefix and
-				// the reader loses its place; long names or tag lines need to stay within that.
 				result[curPos++] = (byte)prop.Length;
 
 				Array.Copy(prop, 0, result, curPos, prop.Length);

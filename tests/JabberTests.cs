@@ -1,6 +1,8 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Threading;
+using Org.System.Xml.Sax;
 using Xunit;
 
 namespace Valsaza.Tests
@@ -131,6 +133,53 @@ namespace Valsaza.Tests
 			Hashtable chats = TestApp.Get<Hashtable>(alice.ChatMgr, "_chats");
 			Assert.True(TestApp.WaitFor(() => chats.Count == 1, 10000));
 			Assert.Equal(102, ((ChatForm)new ArrayList(chats.Values)[0]).User.ID);
+		}
+
+		private class NoAttributes : IAttributes
+		{
+			public int Length { get { return 0; } }
+			public string GetQName(int index) { return null; }
+			public string GetValue(int index) { return null; }
+		}
+
+		/// <summary>The reader reports white space as text, between stanzas and after a child element.</summary>
+		[Fact]
+		public void WhiteSpaceAroundStanzasKeepsTheMessage()
+		{
+			App alice = TestApp.Create(TestApp.NewUserDir());
+			_apps.Add(alice);
+			JabberMgr.Message message = null;
+			alice.JabberMgr.OnMessage += delegate(JabberMgr.Message m) { message = m; };
+			alice.JabberMgr.StartElement("", "stream:stream", "stream:stream", new NoAttributes());
+			alice.JabberMgr.Characters("\n".ToCharArray(), 0, 1);
+			alice.JabberMgr.StartElement("", "message", "message", new NoAttributes());
+			alice.JabberMgr.StartElement("", "body", "body", new NoAttributes());
+			alice.JabberMgr.Characters("Hi".ToCharArray(), 0, 2);
+			alice.JabberMgr.EndElement("", "body", "body");
+			alice.JabberMgr.Characters("\n".ToCharArray(), 0, 1);
+			alice.JabberMgr.EndElement("", "message", "message");
+			Assert.Equal("Hi", message.Body);
+		}
+
+		/// <summary>
+		/// Close on the main thread while the connect thread waits for it to start the I/O threads;
+		/// an interrupt after ten seconds ends a Close that hangs.
+		/// </summary>
+		[Fact]
+		public void CloseWhileTheConnectionWaitsForTheMainThreadEnds()
+		{
+			App alice = TestApp.Create(TestApp.NewUserDir(), "-disablebonjourbrowser");
+			_apps.Add(alice);
+			TestApp.SetAccount(alice, "alice", "alicepw");
+			alice.JabberMgr.Open();
+			TestApp.Call(alice.JabberMgr, "OnConnectTimer", null, EventArgs.Empty);
+			Thread.Sleep(1000);
+			Thread main = Thread.CurrentThread;
+			using (new Timer(state => main.Interrupt(), null, 10000, Timeout.Infinite))
+			{
+				alice.JabberMgr.Close();
+			}
+			Assert.Equal(JabberMgr.JabberState.NotConnected, alice.JabberMgr.State);
 		}
 
 		[Fact]

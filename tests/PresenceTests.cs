@@ -4,10 +4,14 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
+using System.Threading;
 using System.Windows.Forms;
+using System.Xml;
 using Xunit;
+using Timer = System.Windows.Forms.Timer;
 
 namespace Valsaza.Tests
 {
@@ -189,6 +193,12 @@ namespace Valsaza.Tests
 			{
 				Assert.Contains(line, text.Text);
 			}
+
+			// The server's page has the user's picture and name put in.
+			XmlDocument page = new XmlDocument();
+			page.LoadXml("<html><body><pictureAndUserName/></body></html>");
+			TestApp.Call(discover, "ExpandDoc", page);
+			Assert.Contains(ben.PictureUrl, page.OuterXml);
 		}
 
 		[Fact]
@@ -224,6 +234,51 @@ namespace Valsaza.Tests
 			Assert.Contains((int)TrackingMgr.EventType.ChatRequestSent, Events(a));
 			Assert.Contains((int)TrackingMgr.EventType.ChatEnded, Events(a));
 			Assert.Contains((int)TrackingMgr.EventType.ChatRequestReceived, Events(b));
+
+			// A message that comes before the window is loaded shows once it is.
+			ChatForm queued = new ChatForm(a, ben);
+			XmlDocument message = new XmlDocument();
+			message.LoadXml("<message type=\"chat\"><body>Are you there?</body></message>");
+			queued.OnJabberMessage(new JabberMgr.Message(message.DocumentElement));
+			queued.Show();
+			Assert.Contains("ben: Are you there?", TestApp.Get<RichTextBox>(queued, "_chatRichTextBox").Text);
+			queued.Dispose();
+		}
+
+		/// <summary>
+		/// Close on the main thread while the listener waits for it to start a chat; an interrupt
+		/// after ten seconds ends a Close that hangs.
+		/// </summary>
+		[Fact]
+		public void CloseWhileAnAcceptedChatWaitsForTheMainThreadEnds()
+		{
+			App a = Side(7451, 7452, "ann");
+			using (TcpClient client = new TcpClient("localhost", a.ChatMgr.ServicePort))
+			{
+				Thread.Sleep(500);
+				Thread main = Thread.CurrentThread;
+				using (new System.Threading.Timer(state => main.Interrupt(), null, 10000, Timeout.Infinite))
+				{
+					a.ChatMgr.Close(App.CloseStatus.Exit);
+				}
+			}
+			Assert.False(a.ChatMgr.IsOpen);
+		}
+
+		/// <summary>A call that the control could not run is not run with a later one.</summary>
+		[Fact]
+		public void ControlInvokerDropsACallThatCouldNotRun()
+		{
+			List<string> calls = new List<string>();
+			using (Control control = new Control())
+			{
+				ControlInvoker invoker = new ControlInvoker(control);
+				invoker.Invoke(delegate(object[] args) { calls.Add((string)args[0]); }, "before the handle");
+				control.CreateControl();
+				IntPtr handle = control.Handle;
+				invoker.Invoke(delegate(object[] args) { calls.Add((string)args[0]); }, "after");
+			}
+			Assert.Equal(new[] { "after" }, calls);
 		}
 
 		private static void Send(ChatForm chat, string text)
@@ -277,6 +332,14 @@ namespace Valsaza.Tests
 			a.NdisMgr.ExitAdHocMode();
 			Assert.False(a.NdisMgr.IsAdHocMode);
 			Assert.True(a.PresenceMgr.IsOpen);
+
+			// The close box while connecting gives up as Cancel does.
+			AdHocConnectForm connecting = new AdHocConnectForm(a);
+			connecting.Show();
+			Assert.False(a.PresenceMgr.IsOpen);
+			connecting.Close();
+			Assert.True(a.PresenceMgr.IsOpen);
+			Assert.False(a.NdisMgr.IsAdHocMode);
 		}
 
 		[Fact]
@@ -346,6 +409,12 @@ namespace Valsaza.Tests
 			read = Activator.CreateInstance(type, truncated);
 			Assert.Equal("a=b", type.GetProperty("TagLine").GetValue(read));
 			Assert.Equal(0L, type.GetProperty("TimeStamp").GetValue(read));
+
+			// A tag line past the 255 bytes of an entry is cut at a whole character; the rest is read.
+			record = Activator.CreateInstance(type, 7, "Ann", 3, new string('\u00E9', 200), Profile.InvalidProfileID, 99L);
+			read = Activator.CreateInstance(type, (byte[])TestApp.Call(record, "ToData"));
+			Assert.Equal(new string('\u00E9', 123), type.GetProperty("TagLine").GetValue(read));
+			Assert.Equal(99L, type.GetProperty("TimeStamp").GetValue(read));
 		}
 	}
 }
