@@ -623,7 +623,10 @@ namespace Valsaza
 				{
 				}
 				_tcpClient = null;
-				inputThread.Join();
+				// The input thread may be waiting for this thread to handle a stanza, so this
+				// thread's messages run while it ends.
+				while (!inputThread.Join(50))
+					Application.DoEvents();
 			}
 			Thread outputThread = _outputThread;
 			if (outputThread != null)
