@@ -931,17 +931,10 @@ namespace Valsaza
 						}
 					}
 					byte[] bytes;
-					try
+					lock (_outputBufferLock)
 					{
-						lock (_outputBufferLock)
-						{
-							bytes = Encoding.UTF8.GetBytes(_outputBuffer.ToString());
-							_outputBuffer.Length = 0;
-						}
-					}
-					catch (ThreadInterruptedException)
-					{
-						continue;
+						bytes = Encoding.UTF8.GetBytes(_outputBuffer.ToString());
+						_outputBuffer.Length = 0;
 					}
 					_tcpClient.GetStream().Write(bytes, 0, bytes.Length);
 				}
