@@ -841,10 +841,10 @@ namespace Valsaza
 				                    SocketType.Stream, 
 				                    ProtocolType.Tcp);
 
-				IPEndPoint ipAddress = new IPEndPoint(_user.IPAddress, 
-				                                      _user.Port);
+				IPEndPoint endPoint = new IPEndPoint(_user.IPAddress, 
+				                                     _user.Port);
 				
-				result.Connect(ipAddress);
+				result.Connect(endPoint);
 			}
 			catch(Exception e)
 			{
@@ -1402,13 +1402,13 @@ namespace Valsaza
 			{
 				if(_app.DataMgr.Picture != null)
 				{
-					ConfirmPictureForm wf = new ConfirmPictureForm(_app);
+					ConfirmPictureForm confirmPictureForm = new ConfirmPictureForm(_app);
 
-					if(wf.ShowDialog(this) == DialogResult.OK)
+					if(confirmPictureForm.ShowDialog(this) == DialogResult.OK)
 					{
 						SendPicture();
 					}
-					wf.Dispose();
+					confirmPictureForm.Dispose();
 				}
 				else
 				{

@@ -7,7 +7,7 @@ namespace Valsaza
 {
 	public class CryptoUtils
 	{
-		public static readonly int			ShA1HashLength = 20;
+		public static readonly int			Sha1HashLength = 20;
 		
 		private static readonly byte[] 		Signature = Encoding.UTF8.GetBytes("JMBX");
 
@@ -23,7 +23,7 @@ namespace Valsaza
         	byte[] hash = null;
             
             if (IsEncryptedFile(path)) {
-        		hash = FileUtils.ReadFile(path, Signature.Length, ShA1HashLength);
+        		hash = FileUtils.ReadFile(path, Signature.Length, Sha1HashLength);
             }
 
             return hash;
@@ -56,8 +56,8 @@ namespace Valsaza
 				byte[] Key = new byte[8];
 				byte[] IV = new byte[8];
 	
-				byte[] hash = new byte[ShA1HashLength];
-				Buffer.BlockCopy(data, Signature.Length, hash, 0, ShA1HashLength);
+				byte[] hash = new byte[Sha1HashLength];
+				Buffer.BlockCopy(data, Signature.Length, hash, 0, Sha1HashLength);
 				Buffer.BlockCopy(hash, 0, Key, 0, Key.Length);
 				Buffer.BlockCopy(hash, 8, IV, 0, IV.Length);
 			    Buffer.BlockCopy(data, Signature.Length, hash, 0, hash.Length);
@@ -138,13 +138,13 @@ namespace Valsaza
 		} 
 		private static bool IsEncryptedFile(string path)
 		{
-			byte[] data = FileUtils.ReadFile(path, 0, Signature.Length + ShA1HashLength);
+			byte[] data = FileUtils.ReadFile(path, 0, Signature.Length + Sha1HashLength);
 			if (data == null) return false;
 			return IsEncryptedData(data);
 		}
 		private static bool IsEncryptedData(byte[] data)
 		{
-			if (data.Length < Signature.Length + ShA1HashLength) return false;
+			if (data.Length < Signature.Length + Sha1HashLength) return false;
 			
 			for (int i = 0; i < Signature.Length; i++) {
 				if (data[i] != Signature[i]) return false;

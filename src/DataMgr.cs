@@ -469,10 +469,10 @@ namespace Valsaza
 			{
 				if (node.NodeType == XmlNodeType.Element)
 				{
-					XmlElement node_elem = (XmlElement)node;
+					XmlElement element = (XmlElement)node;
 					if (node.Name.Equals("friend"))
 					{
-						Friend friend = new Friend(node_elem);
+						Friend friend = new Friend(element);
 						// Friends awaiting confirmation are sorted first, then friends with a user
 						// ID. Friends without an ID go into the non-user list.
 						if (friend.NeedsConfirmation)
@@ -491,7 +491,7 @@ namespace Valsaza
 					else if (node.Name.Equals("block"))
 					{
 						// Throws FormatException if the id attribute is missing or not numeric.
-						_blockedUserIDs.Add(Int32.Parse(node_elem.GetAttribute("id")));
+						_blockedUserIDs.Add(Int32.Parse(element.GetAttribute("id")));
 					}
 				}
 			}
@@ -509,7 +509,7 @@ namespace Valsaza
 			// The matches file is required. The trailing bytes of SHA-1 hash length are excluded
 			// from the match data passed on.
 			byte[] bytes = CryptoUtils.ReadFile(matchesPath);
-			profile.SetMatches(bytes, bytes.Length - CryptoUtils.ShA1HashLength);
+			profile.SetMatches(bytes, bytes.Length - CryptoUtils.Sha1HashLength);
 
 			string nonMatchesPath = this.DataFolder + "\\" + profile.ID + ".nomatches.dat";
 			if (File.Exists(nonMatchesPath))

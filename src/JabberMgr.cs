@@ -429,9 +429,9 @@ namespace Valsaza
 				XmlElement xElem = doc.CreateElement("x");
 				xElem.SetAttribute("xmlns", "valsaza:message:chat");
 				messageElem.AppendChild(xElem);
-				XmlElement typingElem = doc.CreateElement(type);
-				typingElem.InnerText = body;
-				xElem.AppendChild(typingElem);
+				XmlElement typeElem = doc.CreateElement(type);
+				typeElem.InnerText = body;
+				xElem.AppendChild(typeElem);
 			}
 			OutputData(messageElem.OuterXml);
 		}
@@ -439,14 +439,14 @@ namespace Valsaza
 		public void GetDirectory()
 		{
 			XmlDocument doc = new XmlDocument();
-			XmlElement to = doc.CreateElement("iq");
-			to.SetAttribute("type", "get");
-			to.SetAttribute("to", _app.JabberMgr.ConferenceServer);
-			to.SetAttribute("id", "Directory");
+			XmlElement iqElem = doc.CreateElement("iq");
+			iqElem.SetAttribute("type", "get");
+			iqElem.SetAttribute("to", _app.JabberMgr.ConferenceServer);
+			iqElem.SetAttribute("id", "Directory");
 			XmlElement queryElem = doc.CreateElement("query");
 			queryElem.SetAttribute("xmlns", "http://jabber.org/protocol/disco#items");
-			to.AppendChild(queryElem);
-			OutputData(to.OuterXml);
+			iqElem.AppendChild(queryElem);
+			OutputData(iqElem.OuterXml);
 		}
 
 		public void UpdateRoomPresence(string to)

@@ -21,7 +21,7 @@ namespace Valsaza
 		private System.Windows.Forms.Button _cancelButton;
 		private System.Windows.Forms.Button _okButton;
 		private System.Windows.Forms.Label _descriptionLabel;
-		private System.Windows.Forms.Label _tagLineLabel;
+		private System.Windows.Forms.Label _locationLabel;
 		private System.Windows.Forms.ComboBox _locationComboBox;
 
 		private System.ComponentModel.Container components = null;
@@ -57,7 +57,7 @@ namespace Valsaza
 			this._cancelButton = new System.Windows.Forms.Button();
 			this._okButton = new System.Windows.Forms.Button();
 			this._descriptionLabel = new System.Windows.Forms.Label();
-			this._tagLineLabel = new System.Windows.Forms.Label();
+			this._locationLabel = new System.Windows.Forms.Label();
 			this.SuspendLayout();
 			// 
 			// _locationComboBox
@@ -97,15 +97,15 @@ namespace Valsaza
 			this._descriptionLabel.Text = "When you choose a location, you will see and be seen by other users in the same " +
 				"location, even if they're not nearby.";
 			// 
-			// _tagLineLabel
+			// _locationLabel
 			// 
-			this._tagLineLabel.FlatStyle = System.Windows.Forms.FlatStyle.Flat;
-			this._tagLineLabel.Location = new System.Drawing.Point(0, 10);
-			this._tagLineLabel.Name = "_tagLineLabel";
-			this._tagLineLabel.Size = new System.Drawing.Size(52, 16);
-			this._tagLineLabel.TabIndex = 8;
-			this._tagLineLabel.Text = "&Location:";
-			this._tagLineLabel.TextAlign = System.Drawing.ContentAlignment.MiddleRight;
+			this._locationLabel.FlatStyle = System.Windows.Forms.FlatStyle.Flat;
+			this._locationLabel.Location = new System.Drawing.Point(0, 10);
+			this._locationLabel.Name = "_locationLabel";
+			this._locationLabel.Size = new System.Drawing.Size(52, 16);
+			this._locationLabel.TabIndex = 8;
+			this._locationLabel.Text = "&Location:";
+			this._locationLabel.TextAlign = System.Drawing.ContentAlignment.MiddleRight;
 			// 
 			// LocationForm
 			// 
@@ -113,7 +113,7 @@ namespace Valsaza
 			this.AutoScaleBaseSize = new System.Drawing.Size(5, 13);
 			this.CancelButton = this._cancelButton;
 			this.ClientSize = new System.Drawing.Size(312, 111);
-			this.Controls.Add(this._tagLineLabel);
+			this.Controls.Add(this._locationLabel);
 			this.Controls.Add(this._descriptionLabel);
 			this.Controls.Add(this._cancelButton);
 			this.Controls.Add(this._okButton);

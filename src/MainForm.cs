@@ -111,7 +111,7 @@ namespace Valsaza {
         private static readonly int MaxBalloonTextWidth = 300;
         private static readonly char RelevanceSymbol = '\u05C0';
         private static readonly Color RelevanceColor = Color.FromArgb(145, 200, 75);
-        private static readonly char MatchProfileComboxBoxSeparatorSymbol = '\u2014';
+        private static readonly char MatchProfileComboBoxSeparatorSymbol = '\u2014';
         private static readonly int MatchProfileComboBoxSeparatorIndex = 1;
 
         public MainForm(App app) {
@@ -510,7 +510,7 @@ namespace Valsaza {
             }
             // The separator is added only when at least one profile follows it.
             if (_app.DataMgr.Profiles.Count != 0) {
-                string separator = StringUtils.StringFromChars(MatchProfileComboxBoxSeparatorSymbol, 10);
+                string separator = StringUtils.StringFromChars(MatchProfileComboBoxSeparatorSymbol, 10);
                 // The separator carries InvalidProfileID like "All".
                 // OnMatchProfileComboBoxSelectedIndexChanged tells them apart by index.
                 item = new MatchProfileComboBoxItem(separator, Profile.InvalidProfileID);
@@ -1263,9 +1263,9 @@ namespace Valsaza {
             _availabilityTrackBar.Size = new Size(176, 34);
             _availabilityTrackBar.TabIndex = 2;
             _mainToolTip.SetToolTip(_availabilityTrackBar, "Visible: See and be seen by everyone. Invisible: They can't see you, you can't see them.");
-            _availabilityTrackBar.MouseUp += new MouseEventHandler(OnAvailablityTrackBarMouseUp);
+            _availabilityTrackBar.MouseUp += new MouseEventHandler(OnAvailabilityTrackBarMouseUp);
             _availabilityTrackBar.ValueChanged += new EventHandler(OnTrackBarValueChanged);
-            _availabilityTrackBar.MouseDown += new MouseEventHandler(OnAvailablityTrackBarMouseDown);
+            _availabilityTrackBar.MouseDown += new MouseEventHandler(OnAvailabilityTrackBarMouseDown);
             //
             // _acceptAllLabel
             //
@@ -1602,7 +1602,7 @@ namespace Valsaza {
             _availabilityTrackBar.Value = _availabilityTrackBar.Maximum;
         }
 
-        private void OnAvailablityTrackBarMouseDown(object sender, MouseEventArgs e) {
+        private void OnAvailabilityTrackBarMouseDown(object sender, MouseEventArgs e) {
             if (e.Button == MouseButtons.Left) {
                 _isDraggingAvailabilityTrackBar = true;
             }
@@ -1612,7 +1612,7 @@ namespace Valsaza {
         /// Ending a drag commits the final trackbar position. Clearing the flag first makes
         /// IsVisibleUser read PresenceMgr.Availability again instead of the trackbar.
         /// </summary>
-        private void OnAvailablityTrackBarMouseUp(object sender, MouseEventArgs e) {
+        private void OnAvailabilityTrackBarMouseUp(object sender, MouseEventArgs e) {
             if (e.Button == MouseButtons.Left) {
                 _isDraggingAvailabilityTrackBar = false;
                 _app.PresenceMgr.Availability = _availabilityTrackBar.Value;
