@@ -138,7 +138,7 @@ namespace Valsaza
 				{
 					return Element.GetElementsByTagName("status").Count == 0 ?
 						null :
-						((XmlElement)Element.GetElementsByTagName("status")[0]).InnerText;
+						Element.GetElementsByTagName("status")[0].InnerText;
 				}
 			}
 
@@ -227,7 +227,7 @@ namespace Valsaza
 				{
 					return Element.GetElementsByTagName("body").Count == 0 ?
 						null :
-						((XmlElement)Element.GetElementsByTagName("body")[0]).InnerText;
+						Element.GetElementsByTagName("body")[0].InnerText;
 				}
 			}
 
@@ -887,7 +887,7 @@ namespace Valsaza
 			{
 				_reader = new ExpatReader();
 				_reader.Namespaces = false;
-				_reader.ContentHandler = (IContentHandler)this;
+				_reader.ContentHandler = this;
 				_reader.Parse(new StreamInputSource(_tcpClient.GetStream()));
 			}
 			catch (Exception e)

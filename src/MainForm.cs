@@ -174,7 +174,7 @@ namespace Valsaza {
             }
             set {
                 foreach (ListViewItem item in _matchesListView.Items) {
-                    if (item.Tag == (object)value) {
+                    if (item.Tag == value) {
                         SelectedListViewItem = item;
                         return;
                     }
@@ -358,7 +358,7 @@ namespace Valsaza {
             // Only the first item tagged with this user is removed. OnUserAdded adds at most one
             // item per call.
             foreach (ListViewItem item in _matchesListView.Items) {
-                if (item.Tag == (object)user) {
+                if (item.Tag == user) {
                     _matchesListView.Items.Remove(item);
                     // Red tray icon means the list is now empty.
                     if (_matchesListView.Items.Count == 0) {

@@ -89,7 +89,7 @@ namespace Valsaza
 			XmlNode node = SelectSingleNode(_propsDoc, PropertyPath(name));
 			if(node != null)
 			{
-				return ((XmlNode)node.Attributes["value"]).Value;
+				return node.Attributes["value"].Value;
 			}
 			
 			return null;
@@ -174,7 +174,7 @@ namespace Valsaza
 			try
 			{
 				XmlNode propNode = SelectSingleNode(_propsDoc, PropertyPath(name));
-				return ((XmlNode)propNode.Attributes["value"]).Value;
+				return propNode.Attributes["value"].Value;
 			}
 			catch
 			{
@@ -188,7 +188,7 @@ namespace Valsaza
 			try
 			{
 				XmlNode propNode = SelectSingleNode(_propsDoc, PropertyPath(name));
-				return long.Parse(((XmlNode)propNode.Attributes["value"]).Value);
+				return long.Parse(propNode.Attributes["value"].Value);
 			}
 			catch
 			{
@@ -202,7 +202,7 @@ namespace Valsaza
 			try
 			{
 				XmlNode propNode = SelectSingleNode(_propsDoc, PropertyPath(name));
-				return int.Parse(((XmlNode)propNode.Attributes["value"]).Value);
+				return int.Parse(propNode.Attributes["value"].Value);
 			}
 			catch
 			{
@@ -216,7 +216,7 @@ namespace Valsaza
 			try
 			{
 				XmlNode propNode = SelectSingleNode(_propsDoc, PropertyPath(name));
-				string value = ((XmlNode)propNode.Attributes["value"]).Value;
+				string value = propNode.Attributes["value"].Value;
 				// Anything other than exactly "true" or "false" falls through to the default.
 				if("true".Equals(value))
 				{
@@ -280,7 +280,7 @@ namespace Valsaza
 			IList props = SelectNodes(_propsDoc, PropertyPath(pattern));
 			foreach(XmlNode node in props)
 			{
-				names.Add(((XmlNode)node.Attributes["name"]).Value);
+				names.Add(node.Attributes["name"].Value);
 			}
 			
 			return names;

@@ -412,7 +412,7 @@ namespace Valsaza
             // into 0x80.
             int byteIndex = index / 8;
             int bitIndex  = index % 8;
-            return (int)(bits[byteIndex] << bitIndex & 0x80) == 0x80;
+            return (bits[byteIndex] << bitIndex & 0x80) == 0x80;
         }
         
         #endregion

@@ -520,7 +520,7 @@ namespace Valsaza {
 
         private void OnClickChatButton(object sender, EventArgs e) {
             if (_user != null)
-                _app.ChatMgr.StartChat(_user, (System.Net.Sockets.Socket) null);
+                _app.ChatMgr.StartChat(_user, null);
         }
 
         private void OnChatButtonResize(object sender, EventArgs e) {
