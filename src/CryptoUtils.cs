@@ -62,9 +62,7 @@ namespace Valsaza
 				Buffer.BlockCopy(hash, 8, IV, 0, IV.Length);
 			    Buffer.BlockCopy(data, Signature.Length, hash, 0, hash.Length);
 			    
-			    byte[] decrypted = Decrypt(data, Signature.Length + hash.Length, data.Length - Signature.Length - hash.Length, Key, IV);
-	
-				return decrypted;
+			    return Decrypt(data, Signature.Length + hash.Length, data.Length - Signature.Length - hash.Length, Key, IV);
 			}
 			return data;
 		}
@@ -85,8 +83,7 @@ namespace Valsaza
 		public static byte[] Encrypt(byte[] clearData, string password)
 		{
 			PasswordDeriveBytes pdb = PDB(password);
-			byte[] encryptedData = Encrypt(clearData, pdb.GetBytes(8), pdb.GetBytes(8));
-			return encryptedData; 
+			return Encrypt(clearData, pdb.GetBytes(8), pdb.GetBytes(8));
 		}
 		public static string Decrypt(string cipherText, string password)
 		{
@@ -100,8 +97,7 @@ namespace Valsaza
 		public static byte[] Decrypt(byte[] cipherData, string password)
 		{
 			PasswordDeriveBytes pdb = PDB(password);
-			byte[] clearData = Decrypt(cipherData, pdb.GetBytes(8), pdb.GetBytes(8));
-			return clearData;
+			return Decrypt(cipherData, pdb.GetBytes(8), pdb.GetBytes(8));
 		}
 		private static byte[] Encrypt(byte[] clearData, byte[] Key, byte[] IV)
 		{
@@ -116,8 +112,7 @@ namespace Valsaza
 			CryptoStream cs = new CryptoStream(ms, alg.CreateEncryptor(), CryptoStreamMode.Write); 
 			cs.Write(clearData, offset, length); 
 			cs.Close(); 
-			byte[] encryptedData = ms.ToArray(); 
-			return encryptedData; 
+			return ms.ToArray(); 
 		} 
 
 		private static byte[] Decrypt(byte[] cipherData, byte[] Key, byte[] IV)
@@ -133,8 +128,7 @@ namespace Valsaza
 			CryptoStream cs = new CryptoStream(ms, alg.CreateDecryptor(), CryptoStreamMode.Write); 
 			cs.Write(cipherData, offset, length); 
 			cs.Close(); 
-			byte[] decryptedData = ms.ToArray(); 
-			return decryptedData; 
+			return ms.ToArray(); 
 		} 
 		private static bool IsEncryptedFile(string path)
 		{
