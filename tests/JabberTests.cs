@@ -8,7 +8,7 @@ using Xunit;
 namespace Valsaza.Tests
 {
 	/// <summary>
-	/// The presence server jobs through JabberMgr, PresenceMgr and ChatMgr as App joins them,
+	/// Presence server use through JabberMgr, PresenceMgr and ChatMgr as App joins them,
 	/// against ejabberd started by the fixture.
 	/// </summary>
 	[Collection("Servers")]

@@ -9,8 +9,8 @@ using Xunit;
 namespace Valsaza.Tests
 {
 	/// <summary>
-	/// The sync jobs through SyncMgr, DataMgr and SettingsMgr as App joins them, against the sync
-	/// server stand-in; each test starts from the stand-in's own friends.xml for alice.
+	/// Data and status syncs through SyncMgr, DataMgr and SettingsMgr as App joins them, against
+	/// the sync server stand-in; each test starts from the stand-in's own friends.xml for alice.
 	/// </summary>
 	[Collection("Servers")]
 	public class SyncTests : IDisposable
